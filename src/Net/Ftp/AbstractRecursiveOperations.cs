@@ -809,7 +809,7 @@ namespace EnterpriseDT.Net.Ftp {
 			log.Debug("GetDir(" + parent + "," + localDir + "," + remoteDir + ")");
 			
 			// make the specified dir under the parent dir
-			DirectoryInfo dir = new DirectoryInfo(parent != null?parent + "\\" + localDir:localDir);
+			DirectoryInfo dir = new DirectoryInfo(parent != null?parent + Path.DirectorySeparatorChar + localDir:localDir);
 			if (parent != null && !IsInsideDir(parent, dir.FullName)) {
 				log.Debug("Skipping '" + localDir + "' - resolves outside '" + parent + "'");
 				// Returning before the directory is changed keeps the remote and local positions
@@ -855,7 +855,7 @@ namespace EnterpriseDT.Net.Ftp {
 		private void  GetFile(String parent, String remoteFile, bool detectTransferMode) {
 			log.Debug("GetFile(" + parent + "," + remoteFile + ")");
 			
-			FileInfo newFile = new FileInfo(parent + "\\" + remoteFile);
+			FileInfo newFile = new FileInfo(parent + Path.DirectorySeparatorChar + remoteFile);
 			// A remote name containing ".." or a rooted path could resolve outside the target, so
 			// such files are skipped instead of written.
 			if (!IsInsideDir(parent, newFile.FullName)) {

@@ -558,9 +558,9 @@ namespace EnterpriseDT.Net.Ftp
 				|| ex is System.Net.Sockets.SocketException
 				|| ex is MalformedReplyException)
 			{
-				// With RetryCount 3, a failure on attempts 1 to 4 returns true, so up to five
+				// With RetryCount 3, a failure on attempts 1 to 3 returns true, so up to four
 				// attempts run. With RetryCount 0 the callers never reach this method.
-				if (attemptNumber <= retryCount + 1)
+				if (attemptNumber <= retryCount)
 				{
 					if (retryDelay > 0)
 					{
@@ -994,8 +994,8 @@ namespace EnterpriseDT.Net.Ftp
 				TransferType = FTPTransferType.ASCII;
 			}
 			
-			// get file size
-            FileInfo localFile = new FileInfo(localPath);
+			// get file size, resolving a relative path as the CRC check does
+            FileInfo localFile = new FileInfo(localDir != null ? RelativePathToAbsolute(localDir, localPath) : localPath);
 
 			// compare
             if (remoteSize == localFile.Length)
