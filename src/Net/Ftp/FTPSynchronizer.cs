@@ -45,7 +45,7 @@ namespace EnterpriseDT.Net.Ftp
 
 		/// <summary>
 		/// True when the destination lacks the file, its size differs, or the source is newer,
-		/// times compared to the minute as LIST gives them.
+		/// times compared to the minute as LIST gives them, in GMT.
 		/// </summary>
 		internal static bool NeedsTransfer(FTPFile source, FTPFile destination)
 		{
@@ -55,6 +55,7 @@ namespace EnterpriseDT.Net.Ftp
 
 		private static DateTime ToMinute(DateTime t)
 		{
+			if (t.Kind == DateTimeKind.Local) t = t.ToUniversalTime();
 			return new DateTime(t.Year, t.Month, t.Day, t.Hour, t.Minute, 0);
 		}
 
