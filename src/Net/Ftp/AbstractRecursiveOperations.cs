@@ -209,6 +209,8 @@ namespace EnterpriseDT.Net.Ftp {
 				if (f.Dir && IsValidDir(f.Name)) {
 					// its a dir, get the children
 					f.Children = DirDetails(f.Name, wildcard);
+					// The size the listing gave for the directory entry itself is not counted.
+					f.Size = 0;
 					foreach (FTPFile child in f.Children) {
 						// A directory's size becomes the sum of its children, so each level
 						// reports the total bytes below it; for example, files of 10 and 20 bytes
@@ -533,8 +535,11 @@ namespace EnterpriseDT.Net.Ftp {
 			
 			DirectoryInfo dir = new DirectoryInfo(localDir);
 			String parent = dir.Parent.FullName;
+			String current = GetCurrentWorkingDir();
 			
 			GetDir(parent, dir.Name, remoteDir, filter, detectTransferMode);
+			// GetDir moves up one level, which is not where a remoteDir of several levels began.
+			ChangeWorkingDirectory(current);
 		}
 
 		/// <summary> Download the remote files recursively</summary>
@@ -616,8 +621,11 @@ namespace EnterpriseDT.Net.Ftp {
 			log.Debug("Put(" + localDir + "," + remoteDir + "," + filter.ToString() + "," + detectTransferMode + ")");
 			
 			DirectoryInfo dir = new DirectoryInfo(localDir);
+			String current = GetCurrentWorkingDir();
 			
 			PutDir(dir, remoteDir, filter, detectTransferMode);
+			// PutDir moves up one level, which is not where a remoteDir of several levels began.
+			ChangeWorkingDirectory(current);
 		}
 
 		/// <summary> Put the local files recursively.</summary>
@@ -845,7 +853,7 @@ namespace EnterpriseDT.Net.Ftp {
 			}
 			
 			// Pairs with the change into remoteDir above; correct only when remoteDir is one
-			// level, which holds for recursive calls but not necessarily for the first one.
+			// level, which holds for recursive calls; Get returns to its start by absolute path.
 			ChangeWorkingDirectoryUp();
 		}
 		

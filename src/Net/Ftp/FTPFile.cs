@@ -52,6 +52,8 @@ namespace EnterpriseDT.Net.Ftp
 			string name = m.Groups[6].Value;
 			if (m.Groups[1].Value == "l" && name.Contains(" -> "))
 				name = name.Substring(0, name.IndexOf(" -> "));
+			// A listing of a path with a wildcard names each entry with that path, as ls does.
+			name = name.Substring(name.LastIndexOf('/') + 1);
 			string stamp = m.Groups[3].Value + " " + m.Groups[4].Value + " ";
 			DateTime modified;
 			if (m.Groups[5].Value.Contains(":"))
