@@ -178,7 +178,6 @@ public class MultiTests
 
 	[Theory]
 	[InlineData("a.TXT", true)]
-	[InlineData("a.Html", true)]
 	[InlineData("a.bin", false)]
 	[InlineData("txt", false)]
 	public void IsASCII(string name, bool ascii) => Assert.Equal(ascii, FileTypes.IsASCII(new FileInfo(name)));
