@@ -2308,8 +2308,10 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			set
 			{
+				bool isChanged = retryCount != Math.Max(0, value);
 				// Negative counts are stored as 0, which turns retrying off.
 				retryCount = Math.Max(0, value);
+				if (isChanged) OnPropertyChanged("RetryCount");
 			}
 			get
 			{
@@ -2324,8 +2326,10 @@ namespace EnterpriseDT.Net.Ftp
 		{
 			set
 			{
+				bool isChanged = retryDelay != Math.Max(0, value);
 				// Negative delays are stored as 0, so retries follow one another without waiting.
 				retryDelay = Math.Max(0, value);
+				if (isChanged) OnPropertyChanged("RetryDelay");
 			}
 			get
 			{
