@@ -22,6 +22,24 @@ public class CoreTests
 		Assert.False(c.IsConnected);
 	}
 
+	[Theory]
+	[InlineData(null)]
+	[InlineData("c2lnbmF0dXJlIHRoYXQgaXMgbm90IHZhbGlk")]
+	public void ClientsRefuseUntilUnlocked(string key)
+	{
+		ExFTPClient ftp = new ExFTPClient { RemoteHost = Servers.Host, ControlPort = Servers.FtpPort };
+		var http = new EnterpriseDT.Net.Ftp.Http.HttpClient { RemoteHost = Servers.Host, ControlPort = Servers.HttpPort };
+		if (key != null)
+		{
+			ftp.Unlock("someone", key);
+			http.Unlock("someone", key);
+		}
+		Assert.Contains("ExFTPClient: no valid license key", Assert.Throws<FTPException>(ftp.Connect).Message);
+		Assert.Contains("HttpClient: no valid license key", Assert.Throws<FTPException>(http.Connect).Message);
+		Assert.Contains("HttpClient: no valid license key", Assert.Throws<FTPException>(() => http.Get("x", "/x")).Message);
+		Assert.False(ftp.IsConnected || http.IsConnected);
+	}
+
 	[Fact]
 	public void ConnectLogsInAndWrongPasswordFails()
 	{

@@ -1,4 +1,5 @@
 // Test helpers: the test servers' settings (from tests/run) and a connect that begins behind the licence check.
+using System.Reflection;
 using EnterpriseDT.Net.Ftp;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -31,11 +32,15 @@ static class Servers
 	};
 
 	/// <summary>
-	/// FTPConnection.Connect called past ExFTPConnection's override, so the licence check is not
-	/// run: tests begin behind it.
+	/// FTPConnection.Connect called past ExFTPConnection's override, with the active client's
+	/// licence marked accepted by reflection, so no licence check runs: tests begin behind it.
 	/// </summary>
 	public static void ConnectBehindLicence(FTPConnection connection)
 	{
+		const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+		object client = typeof(FTPConnection).GetProperty("ActiveClient", hidden)!.GetValue(connection)!;
+		object licence = client.GetType().GetField("license", hidden)!.GetValue(client)!;
+		licence.GetType().GetField("accepted", hidden)!.SetValue(licence, true);
 		IntPtr connect = typeof(FTPConnection).GetMethod("Connect").MethodHandle.GetFunctionPointer();
 		((Action)Activator.CreateInstance(typeof(Action), connection, connect))();
 	}

@@ -6,6 +6,7 @@ using System.IO.Hashing;
 using System.Text;
 using System.Threading;
 using EnterpriseDT.Net.Proxy;
+using EnterpriseDT.Util.License;
 using EnterpriseDT.Util.Socks;
 
 namespace EnterpriseDT.Net.Ftp
@@ -23,9 +24,7 @@ namespace EnterpriseDT.Net.Ftp
 
 		private bool modeZ;
 
-		private string owner;
-
-		private string key;
+		private LicenseProperties license = new LicenseProperties(null, null);
 
 		internal override FTPControlSocket CreateControlSocket(string remoteHost, int controlPort, int timeout, Encoding encoding)
 		{
@@ -54,10 +53,17 @@ namespace EnterpriseDT.Net.Ftp
 			set { maxTransferRate = value; }
 		}
 
+		/// <summary>Keeps the licence owner and key; Connect refuses until they are accepted.</summary>
 		public void Unlock(string owner, string key)
 		{
-			this.owner = owner;
-			this.key = key;
+			license = new LicenseProperties(owner, key);
+		}
+
+		/// <summary>Checks the licence, then connects.</summary>
+		public override void Connect()
+		{
+			license.CheckAnyProduct("ExFTPClient");
+			base.Connect();
 		}
 
 		/// <summary>Sends MODE Z; from then on all data goes through zlib.</summary>

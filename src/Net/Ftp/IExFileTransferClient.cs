@@ -17,7 +17,7 @@ namespace EnterpriseDT.Net.Ftp
 		/// <summary>Maximum transfer rate in bytes a second, -1 for none.</summary>
 		int MaxTransferRate { get; set; }
 
-		/// <summary>Stores the licence owner and key.</summary>
+		/// <summary>Stores the licence owner and key; the client is locked until they are accepted.</summary>
 		void Unlock(string owner, string key);
 
 		/// <summary>CRC-32 of a remote file.</summary>

@@ -15,6 +15,8 @@ namespace EnterpriseDT.Util.License
 		private readonly string owner;
 		private readonly string key;
 
+		private bool accepted;
+
 		/// <summary>Holds the owner and key to check.</summary>
 		public LicenseProperties(string owner, string key)
 		{
@@ -56,6 +58,14 @@ namespace EnterpriseDT.Util.License
 				}
 			}
 			throw new FTPException(componentName + ": no valid license key for owner '" + owner + "'");
+		}
+
+		/// <summary>Checks the key for any of the products; once accepted, it is not checked again.</summary>
+		public void CheckAnyProduct(string componentName)
+		{
+			if (!accepted)
+				CheckLicense(componentName, EdtProduct.ZalvoTroPro, EdtProduct.ZalvoTroExpress, EdtProduct.ZalvoTroCompact);
+			accepted = true;
 		}
 	}
 }

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using EnterpriseDT.Net.Proxy;
 using EnterpriseDT.Net.Proxy.Http;
+using EnterpriseDT.Util.License;
 using EnterpriseDT.Util.Socks;
 
 namespace EnterpriseDT.Net.Ftp.Http
@@ -42,6 +43,8 @@ namespace EnterpriseDT.Net.Ftp.Http
 		private int maxTransferRate = -1;
 
 		private volatile bool cancelled;
+
+		private LicenseProperties license = new LicenseProperties(null, null);
 
 		/// <summary>Raised as a download goes on.</summary>
 		public event BytesTransferredHandler BytesTransferred;
@@ -117,9 +120,10 @@ namespace EnterpriseDT.Net.Ftp.Http
 			set { maxTransferRate = value; }
 		}
 
-		/// <summary>HTTP has no session: this only marks the client connected.</summary>
+		/// <summary>HTTP has no session: this checks the licence and marks the client connected.</summary>
 		public void Connect()
 		{
+			license.CheckAnyProduct("HttpClient");
 			connected = true;
 		}
 
@@ -128,13 +132,16 @@ namespace EnterpriseDT.Net.Ftp.Http
 			connected = false;
 		}
 
+		/// <summary>Keeps the licence owner and key; Connect and Get refuse until they are accepted.</summary>
 		public void Unlock(string owner, string key)
 		{
+			license = new LicenseProperties(owner, key);
 		}
 
 		/// <summary>Downloads the file by GET; anything but 200 throws FTPException with the status.</summary>
 		public void Get(string localPath, string remoteFile)
 		{
+			license.CheckAnyProduct("HttpClient");
 			cancelled = false;
 			bool done = false;
 			BaseSocket sock = new StandardSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
