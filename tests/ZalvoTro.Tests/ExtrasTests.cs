@@ -116,9 +116,11 @@ public class ExtrasTests
 				w.WriteLine(s.StartsWith("USER") ? "331 password" : s.StartsWith("PASS") ? "230 in" : "200 ok");
 		});
 		using ExFTPConnection c = Servers.NewConnection(((IPEndPoint)l.LocalEndpoint).Port);
+		Exception error = null;
+		c.Error += (s, e) => error = e.Exception;
 		Servers.ConnectBehindLicence(c);
 		Assert.True(c.IsConnected);
-		Assert.ThrowsAny<IOException>(() => c.ChangeWorkingDirectory("x"));
+		Assert.Same(Assert.ThrowsAny<IOException>(() => c.ChangeWorkingDirectory("x")), error);
 		Assert.False(c.IsConnected);
 		Assert.Throws<FTPException>(() => c.GetFileInfos(""));
 	}
@@ -134,6 +136,7 @@ public class ExtrasTests
 		using ExFTPConnection a = Conn(false, dir, null, out _), b = Conn(toSecond, dir2, null, out _);
 		Servers.ConnectBehindLicence(a);
 		Servers.ConnectBehindLicence(b);
+		Assert.Equal("550", Assert.Throws<FTPException>(() => a.TransferFileFXP(b, "absent.bin", "x.bin")).ReplyCode);
 		a.TransferFileFXP(b, "f.bin", "g.bin");
 		Assert.Equal(data, File.ReadAllBytes(Path.Combine(path2, "g.bin")));
 		Assert.Equal(dir, a.ServerDirectory);

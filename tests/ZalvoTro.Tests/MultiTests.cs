@@ -58,13 +58,14 @@ public class MultiTests
 		using ExFTPConnection c = Servers.Connected();
 		dynamic u = viaClient ? c.ftpClient : c;
 		c.ServerDirectory = dir;
-		foreach (string d in new[] { "u1", "u2", "u4" }) c.CreateDirectory(d);
+		foreach (string d in new[] { "u1", "u2", "u3", "u4", "u5" }) c.CreateDirectory(d);
 		c.ChangeWorkingDirectory("u1");
 		u.UploadMultiple(local, "*.txt");
 		c.ChangeWorkingDirectory("../u2");
 		u.UploadMultiple(local, Bins);
 		u.UploadMultiple(local, dir + "/u3", "*", true);
 		u.UploadMultiple(local, dir + "/u4", Bins, false);
+		if (!viaClient) c.UploadDirectory(local, dir + "/u5");
 		if (!viaClient) c.UploadDirectory(local, dir + "/u5");
 		Assert.Equal(dir + "/u2", c.ServerDirectory);
 		Assert.Equal(FTPTransferType.BINARY, c.TransferType);

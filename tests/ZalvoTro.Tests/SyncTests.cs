@@ -54,10 +54,11 @@ public class SyncTests
 	{
 		string dir = Servers.ServerDir(Servers.FtpRoot, out string path);
 		Tree(path);
-		string local = Servers.TempDir();
+		// a LocalDirectory relative to the current directory
+		string local = Directory.CreateDirectory(Path.GetRandomFileName()).FullName;
 		Put(local, "old.txt", "x");
 		using ExFTPConnection c = Servers.NewConnection();
-		c.LocalDirectory = local;
+		c.LocalDirectory = Path.GetFileName(local);
 		c.ServerDirectory = dir;
 		c.DefaultSyncRules.Direction = FTPSyncDirection.ServerToLocal;
 		c.DefaultSyncRules.DeleteIfSourceAbsent = true;

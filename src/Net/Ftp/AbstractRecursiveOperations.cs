@@ -766,6 +766,16 @@ namespace EnterpriseDT.Net.Ftp {
 
 		/// <summary> Determines whether the directory exists</summary>
 		private bool DirExists(String remoteDir) {
+			int slash = remoteDir.LastIndexOf('/');
+			if (slash >= 0) {
+				// A path is looked for by its last name in the listing of the directory above it.
+				currentCount++;
+				String name = remoteDir.Substring(slash + 1);
+				foreach (FTPFile f in ClientDirDetails(slash == 0 ? "/" : remoteDir.Substring(0, slash)))
+					if (f.Dir && name.Equals(f.Name))
+						return true;
+				return false;
+			}
 			String[] dirs = ClientDir();
 			// The count goes up once per listing call, not per entry returned.
 			currentCount++;

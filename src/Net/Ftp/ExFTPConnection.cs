@@ -389,6 +389,10 @@ namespace EnterpriseDT.Net.Ftp
 			// not stay paused after a failed transfer.
 			isTransferringData = false;
 			log.Error("Command error", e.Exception);
+			if (areEventsEnabled && errorHandler != null)
+			{
+				errorHandler(this, e);
+			}
 
 			// The connection is closed only when the client reports it has lost the link. Plain
 			// command errors leave it open.
@@ -791,6 +795,19 @@ namespace EnterpriseDT.Net.Ftp
 				reply = src.SendCommand("RETR " + sourceFile);
 				// Only the preliminary replies are checked here. The completion reply comes after
 				// the data and is read by ValidateTransfer below.
+				if (reply.ReplyCode != "125" && reply.ReplyCode != "150")
+				{
+					// The destination's reply to STOR is read, whatever it says, before the source's
+					// refusal is thrown, so the destination stays in step.
+					try
+					{
+						dst.ValidateTransfer();
+					}
+					catch (Exception ex)
+					{
+						log.Debug("After refused RETR: " + ex.Message);
+					}
+				}
 				src.ValidateReply(reply, new string[] { "125", "150" });	// actually 250 is also
 				// allowed here but since it must be
 				// sent after the data transfer,

@@ -28,7 +28,10 @@ namespace EnterpriseDT.Net.Ftp
 			try
 			{
 				AbstractRecursiveOperations ops = connection.RecursiveOperations;
-				string local = FTPConnection.RelativePathToAbsolute(connection.LocalDirectory, localDir);
+				// The default, LocalDirectory itself, is not resolved against itself; the path is made
+				// absolute so that UploadFile and DownloadFile do not resolve it again.
+				string local = Path.GetFullPath(localDir == connection.LocalDirectory ? localDir
+					: FTPConnection.RelativePathToAbsolute(connection.LocalDirectory, localDir));
 				FTPFile[] localFiles = ops.LocalDirDetails(local, rules.IncludeSubdirectories);
 				FTPFile[] serverFiles = rules.IncludeSubdirectories ? ops.DirDetails(serverDir) : connection.GetFileInfos(serverDir);
 				FTPSyncResults results = new FTPSyncResults();
