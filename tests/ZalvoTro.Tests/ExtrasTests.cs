@@ -76,6 +76,10 @@ public class ExtrasTests
 		Assert.True(SpinWait.SpinUntil(() => replies.Any(r => r.StartsWith("257")), 10000));
 		Assert.True(sw.ElapsedMilliseconds >= 900, sw.ElapsedMilliseconds + " ms");
 		Assert.True(c.IsConnected);
+		c.Close();
+		Servers.ConnectBehindLicence(c);
+		replies.Clear();
+		Assert.True(SpinWait.SpinUntil(() => replies.Any(r => r.StartsWith("257")), 5000));
 	}
 
 	[Theory]

@@ -67,6 +67,8 @@ public class MultiTests
 		u.UploadMultiple(local, dir + "/u4", Bins, false);
 		if (!viaClient) c.UploadDirectory(local, dir + "/u5");
 		if (!viaClient) c.UploadDirectory(local, dir + "/u5");
+		AbstractRecursiveOperations ops = viaClient ? new ClientRecursiveOperations(c.ftpClient) : c.RecursiveOperations;
+		ops.Put(local, dir + "/u6", true);
 		Assert.Equal(dir + "/u2", c.ServerDirectory);
 		Assert.Equal(FTPTransferType.BINARY, c.TransferType);
 		Same(local, path + "/u1", "a.txt");
@@ -74,6 +76,9 @@ public class MultiTests
 		Same(local, path + "/u3", All);
 		Same(local, path + "/u4", "b.bin");
 		if (!viaClient) Same(local, path + "/u5", All);
+		Same(local, path + "/u6", All);
+		ops.Delete(dir + "/u6");
+		Assert.False(Directory.Exists(path + "/u6"));
 	}
 
 	[Fact]
@@ -84,17 +89,21 @@ public class MultiTests
 		using ExFTPConnection c = Servers.Connected();
 		c.ServerDirectory = dir;
 		c.LocalDirectory = local;
+		c.RecursiveOperations.Cancel();
+		Assert.Throws<FTPTransferCancelledException>(() => c.DownloadMultiple("l1", "*.txt"));
 		c.DownloadMultiple("l1", "*.txt");
 		c.DownloadMultiple("l2", Bins);
 		c.DownloadMultiple("l3", dir, "*", true);
 		c.DownloadMultiple("l4", dir, Bins, false);
 		c.DownloadDirectory("l5", "s.d");
+		c.RecursiveOperations.Get(local + "/l6", dir + "/s.d/deep", true);
 		Assert.Equal(dir, c.ServerDirectory);
 		Same(path, local + "/l1", "a.txt");
 		Same(path, local + "/l2", "b.bin");
 		Same(path, local + "/l3", All);
 		Same(path, local + "/l4", "b.bin");
 		Same(path + "/s.d", local + "/l5", "c.txt", "deep/d.bin");
+		Same(path + "/s.d/deep", local + "/l6", "d.bin");
 	}
 
 	[Fact]

@@ -515,10 +515,12 @@ namespace EnterpriseDT.Net.Ftp {
 			// Parent is null for a root directory such as a drive root, so this line throws for
 			// one.
 			String parent = dir.Parent.FullName;
+			String current = GetCurrentWorkingDir();
 			
 			// GetDir rebuilds the local path from the parent and the name, so the downloaded tree
 			// lands in localDir itself.
 			GetDir(parent, dir.Name, remoteDir, null, detectTransferMode);
+			ChangeWorkingDirectory(current);
 		}
 
 		/// <summary> Download the remote files recursively</summary>
@@ -604,8 +606,10 @@ namespace EnterpriseDT.Net.Ftp {
 			log.Debug("Put(" + localDir + "," + remoteDir + "," + detectTransferMode + ")");
 			
 			DirectoryInfo dir = new DirectoryInfo(localDir);
+			String current = GetCurrentWorkingDir();
 			
 			PutDir(dir, remoteDir, null, detectTransferMode);
+			ChangeWorkingDirectory(current);
 		}
 
 		/// <summary> Put the local files recursively</summary>
@@ -810,15 +814,17 @@ namespace EnterpriseDT.Net.Ftp {
 				}
 			}
 			
-			UploadFile(file.FullName, file.Name);
-			// Counted after the upload, so a failed upload does not add to the count.
-			currentCount++;
-			
-			// reset transfer type
-			if (detectTransferMode && currentTransferMode.Equals(newTransferMode) == false) {
-				// The previous transfer type is restored only on success; an exception during
-				// upload leaves the changed type set.
-				TransferType = currentTransferMode;
+			try {
+				UploadFile(file.FullName, file.Name);
+				// Counted after the upload, so a failed upload does not add to the count.
+				currentCount++;
+			}
+			finally {
+				// reset transfer type
+				if (detectTransferMode && currentTransferMode.Equals(newTransferMode) == false) {
+					// The previous transfer type is restored whether or not the upload succeeds.
+					TransferType = currentTransferMode;
+				}
 			}
 		}
 
@@ -969,8 +975,9 @@ namespace EnterpriseDT.Net.Ftp {
 		private void  CheckForCancel() {
 			lock (cancelMutex) {
 				if (cancel) {
-					// The flag is not cleared here, so once cancelled every later operation on
-					// this instance also throws.
+					// The flag is cleared as the operation ends, so a later operation on this
+					// instance runs.
+					cancel = false;
 					throw new FTPTransferCancelledException("Synchronize operation cancelled.");
 				}
 				cancel = false;

@@ -66,8 +66,7 @@ namespace EnterpriseDT.Net.Ftp {
 
 		internal override void  DeleteDirectory(String directory) {
 			log.Debug("DeleteDirectory(" + directory + ")");
-			// Removes the directory through the same Delete call that is used for files.
-			ftp.Delete(directory);
+			ftp.RmDir(directory);
 		}
 		
 		internal override void  CreateDirectory(String directory) {

@@ -300,9 +300,9 @@ namespace EnterpriseDT.Net.Ftp
 		/// </summary>
 		private void StartKeepAliveThread()
 		{
-			// At most one keep-alive thread runs per connection. A second start while one is alive
-			// does nothing.
-			if (keepAliveThread != null) return;
+			// At most one keep-alive thread runs per connection. A second start while one runs does
+			// nothing; a thread that is stopping is replaced, and it exits on its next pass.
+			if (keepAliveThread != null && keepAliveRunning) return;
 			keepAliveThread = new Thread(new ThreadStart(KeepAliveRun));
 			lock (keepAliveThreadCountMutex) 
 			{ 
@@ -310,6 +310,8 @@ namespace EnterpriseDT.Net.Ftp
 				// ever incremented here.
 				keepAliveThreadCount++; 
 			}
+			// The running flag is set by the starter, so a stop that follows at once is not lost.
+			keepAliveRunning = true;
 			keepAliveThread.Start();
 		}
 
@@ -318,8 +320,7 @@ namespace EnterpriseDT.Net.Ftp
 		/// </summary>
 		private void StopKeepAliveThread()
 		{
-			// keepAliveThread is cleared by the thread itself on exit, not here, so
-			// StartKeepAliveThread keeps returning early until the old loop has actually ended.
+			// keepAliveThread is cleared by the thread itself on exit, not here.
 			keepAliveRunning = false;
 		}
 
@@ -329,18 +330,14 @@ namespace EnterpriseDT.Net.Ftp
 		private void KeepAliveRun()
 		{
 			log.Debug("Starting KeepAlive thread with period {0}s", keepAliveTime);
-			// The running flag is set inside the thread, not by the starter, and the loop checks
-			// it on every pass.
-			keepAliveRunning = true;
-			
 			// The idle clock starts at thread start, so the first PWD comes no sooner than
 			// KeepAlivePeriodSecs after the thread begins, rather than immediately from
 			// DateTime.MinValue.
 			lastReplyTime = System.DateTime.Now;
 
-			// The loop ends when the connection drops or StopKeepAliveThread clears the flag,
-			// whichever comes first.
-			while (IsConnected && keepAliveRunning)
+			// The loop ends when the connection drops, StopKeepAliveThread clears the flag or a
+			// new thread replaces this one, whichever comes first.
+			while (IsConnected && keepAliveRunning && keepAliveThread == Thread.CurrentThread)
 			{
 				// Any reply resets lastReplyTime through ftpClient_ReplyReceived, so normal
 				// traffic postpones the next keep-alive.
@@ -352,18 +349,18 @@ namespace EnterpriseDT.Net.Ftp
 				{
 					log.Debug("KeepAlive - testing connection");
 					// If the test fails, TestConnection closes the connection, and the next loop
-					// check on IsConnected ends the thread.
-					TestConnection();
+					// check on IsConnected ends the thread. The lock keeps PWD from interleaving
+					// with another thread's command.
+					lock (clientLock) TestConnection();
 				}
 				// A 500 ms poll sets both how precisely the period is kept and how quickly a stop
 				// request is noticed.
 				Thread.Sleep(500);
 			}
 			log.Debug("KeepAlive thread finished.");
-			// Clearing both fields on exit is what allows StartKeepAliveThread to create a new
-			// thread on a later connect.
-			keepAliveRunning = false;
-			keepAliveThread = null;
+			// Clearing the field on exit, unless a new thread has replaced this one, is what allows
+			// StartKeepAliveThread to create a new thread on a later connect.
+			Interlocked.CompareExchange(ref keepAliveThread, null, Thread.CurrentThread);
 		}
 			
 		/// <summary>
