@@ -288,9 +288,7 @@ namespace EnterpriseDT.Net.Ftp {
 				}
 			}
 			
-			FTPFile[] files2 = (FTPFile[]) l.ToArray(typeof(FTPFile));
-			l = null;
-			return files2;
+			return (FTPFile[]) l.ToArray(typeof(FTPFile));
 		}
 		
 		/// <summary> Delete the specified remote directory recursively</summary>
@@ -741,11 +739,7 @@ namespace EnterpriseDT.Net.Ftp {
 					l.Add(files[i]);
 			}
 			
-			FileInfo[] files2 = (FileInfo[]) l.ToArray(typeof(FileInfo));
-			
-			l = null;
-			
-			return files2;
+			return (FileInfo[]) l.ToArray(typeof(FileInfo));
 		}
 		
 		/// <summary> Get the FTPFile(s) within a specified directory</summary>
@@ -761,11 +755,7 @@ namespace EnterpriseDT.Net.Ftp {
 					l.Add(dirs[i]);
 			}
 			
-			DirectoryInfo[] dirs2 = (DirectoryInfo[]) l.ToArray(typeof(DirectoryInfo));
-			
-			l = null;
-			
-			return dirs2;
+			return (DirectoryInfo[]) l.ToArray(typeof(DirectoryInfo));
 		}
 
 		/// <summary> Determines whether the directory exists</summary>
