@@ -1786,12 +1786,12 @@ namespace EnterpriseDT.Net.Ftp
 				// after these checks. A port is swapped only while it still has the old protocol's
 				// default, so FTP on 21 becomes 80 for HTTP, and HTTP on 80 becomes 21.
 				if (isChanged 
-					&& (this.ftpType).Equals(FileTransferProtocol.FTP) && ServerPort == 21) 
+					&& ftpType == FileTransferProtocol.FTP && ServerPort == 21) 
 				{
 					ServerPort = 80;
 				}
 				else if (isChanged 
-					&& (this.ftpType).Equals(FileTransferProtocol.HTTP) && ServerPort == 80) 
+					&& ftpType == FileTransferProtocol.HTTP && ServerPort == 80) 
 				{
 					ServerPort = 21;
 				}
