@@ -122,7 +122,7 @@ namespace EnterpriseDT.Net.Ftp
 
 		#endregion
 	
-		#region Review these fields
+		#region Property loading and sync rule fields
 
 		/// <summary>
 		/// A flag to indicate if we are loading properties into this component
